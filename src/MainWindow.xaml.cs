@@ -306,10 +306,8 @@ namespace YoutubeMiniPlayerCompanion
                             await HandleCommand(command);
                         });
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
-
                     // Any failure, including an ACL that cannot be built, waits half a second
                     // before retrying so a persistent error does not spin the loop.
                     await Task.Delay(500);
@@ -360,10 +358,8 @@ namespace YoutubeMiniPlayerCompanion
 
                     await writer.FlushAsync();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex;
-
                     await Task.Delay(500);
                 }
             }
