@@ -342,7 +342,7 @@ namespace YoutubeMiniPlayerCompanion
 
                     // State is read on the UI thread because ExecuteScriptAsync must be called
                     // from the thread that owns the WebView.
-                    string stateJson =
+                    string state =
                         await await Dispatcher.InvokeAsync(
                             async () =>
                             {
@@ -354,7 +354,7 @@ namespace YoutubeMiniPlayerCompanion
                             pipeServer,
                             Encoding.UTF8);
 
-                    await writer.WriteAsync(stateJson);
+                    await writer.WriteAsync(state);
 
                     await writer.FlushAsync();
                 }
