@@ -895,13 +895,13 @@ if (player && player.setVolume) {{
                     CultureInfo.InvariantCulture);
 
             await WebView.CoreWebView2
-                .ExecuteScriptAsync(
-                    "if (player && player.seekTo) {\r\n" +
-                    "                    player.seekTo(\r\n" +
-                    "                        " + secondsInvariant + ",\r\n" +
-                    "                        true\r\n" +
-                    "                    );\r\n" +
-                    "                }");
+                .ExecuteScriptAsync($@"
+if (player && player.seekTo) {{
+                    player.seekTo(
+                        {secondsInvariant},
+                        true
+                    );
+                }}");
 
             return "OK";
         }
